@@ -17,7 +17,7 @@ namespace SolleRa.S7;
 /// <summary>
 /// 表示S7 PLC设备的主类，提供连接、读写操作等功能
 /// </summary>
-public class S7Plc: DeviceEvents, IDisposable
+public class S7Plc: S7PlcEvents, IDisposable
 {
     private readonly Plc _plc;
     private Timer _timer;
@@ -903,7 +903,7 @@ public class S7Plc: DeviceEvents, IDisposable
 
         try
         {
-            var value = typeName switch
+            object value = typeName switch
             {
                 _ when typeName == typeof(bool) => ReadBool(dbNumber, offset),
                 _ when typeName == typeof(short) || typeName == typeof(short) => ReadShort(dbNumber, offset),

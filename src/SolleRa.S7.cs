@@ -23,14 +23,4 @@ namespace SolleRa.S7
         Pad
     }
 
-
-
-    /// <summary>
-    /// Raised after a node value has been written, with the value that was sent.
-    /// </summary>
-    public delegate void WriteSuccessHandler(S7PlcNode node, object writtenValue);
-    /// <summary>
-    /// Raised when a write throws, carrying the value and the exception.
-    /// </summary>
-    public delegate void WriteFailedHandler(S7PlcNode node, object attemptedValue, Exception exception);
 }
