@@ -125,16 +125,9 @@ public class S7Plc: S7PlcEvents, IDisposable
             // most once per change.
             if (currentStatus == _status) return;
 
-            // Only a change away from 0 as the previous value calls UpdatePlcStatus. Later status
-            // changes only update _status.
-            var firstStatus = _status == 0;
-
             _status = currentStatus;
 
-            if (firstStatus)
-            {
-                UpdatePlcStatus();
-            }
+            UpdatePlcStatus();
         }
         catch (Exception ex)
         {
@@ -271,7 +264,7 @@ public class S7Plc: S7PlcEvents, IDisposable
     {
         InitTimer();
         _plc.Open();
-        _connected = _plc.IsConnected;
+        HandleConnectionStateChangeAsync(_plc.IsConnected).GetAwaiter().GetResult();
     }
 
     /// <summary>
@@ -299,7 +292,7 @@ public class S7Plc: S7PlcEvents, IDisposable
             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds)))
             {
                 await _plc.OpenAsync(cts.Token);
-                _connected = _plc.IsConnected;
+                await HandleConnectionStateChangeAsync(_plc.IsConnected);
             }
         }
         catch (OperationCanceledException)
@@ -755,9 +748,9 @@ public class S7Plc: S7PlcEvents, IDisposable
         if (!_plc.IsConnected)
             return 0.0;
 
-        // The offset must be a plain byte number; "12.0" makes int.Parse throw.
-        var d = _plc.ReadBytes(DataType.DataBlock, dbNumber, int.Parse(offset), 8);
-        return BitConverter.ToDouble(d, 0);
+        // Only the byte part of the offset is used; "12.0" reads from byte 12.
+        var d = _plc.ReadBytes(DataType.DataBlock, dbNumber, int.Parse(offset.Split('.')[0]), 8);
+        return Utils.GetDouble(d, 0);
     }
 
     /// <summary>
@@ -851,14 +844,14 @@ public class S7Plc: S7PlcEvents, IDisposable
         // Reads 12 bytes laid out as follows: year in bytes 0–1 (high byte first), month, day,
         // weekday, hour, minute, second, then a 4-byte nanosecond count. The weekday in byte 4 is
         // not used.
-        var dateAndTimeBytes = _plc.ReadBytes(DataType.DataBlock, dbNumber, int.Parse(offset), 12);
+        var dateAndTimeBytes = _plc.ReadBytes(DataType.DataBlock, dbNumber, int.Parse(offset.Split('.')[0]), 12);
         var year = (dateAndTimeBytes[0] << 8) | dateAndTimeBytes[1];
         var month = dateAndTimeBytes[2];
         var day = dateAndTimeBytes[3];
         var hour = dateAndTimeBytes[5];
         var minute = dateAndTimeBytes[6];
         var second = dateAndTimeBytes[7];
-        var nanosecond = BitConverter.ToInt32(dateAndTimeBytes, 8);
+        var nanosecond = Utils.GetInt(dateAndTimeBytes, 8);
         // Nanoseconds are reduced to whole milliseconds; for example, 500,000,000 becomes 500.
         // Values out of range make the DateTime constructor throw.
         return new DateTime(year, month, day, hour, minute, second, nanosecond / 1000000);
@@ -1425,9 +1418,9 @@ public class S7Plc: S7PlcEvents, IDisposable
 
         if (elementType == typeof(bool))
         {
-            // Bools are packed eight to a byte, so the byte count is rounded up. For example, 10
-            // items need (10 + 7) / 8 = 2 bytes.
-            numberOfBytesToRead = (totalItems + 7) / 8;
+            // Bools are packed eight to a byte from the start bit, so the byte count is rounded up.
+            // For example, 10 items from bit 3 need (3 + 10 + 7) / 8 = 2 bytes.
+            numberOfBytesToRead = (st + totalItems + 7) / 8;
         }
         else
         {
@@ -1479,10 +1472,10 @@ public class S7Plc: S7PlcEvents, IDisposable
                 {
                     if (elementType == typeof(bool))
                     {
-                        // Item i sits in byte i / 8, bit i % 8, counted from the start byte. For
-                        // example, item 10 is byte 1, bit 2.
-                        var currentByteInBulkRead = i / 8;
-                        var bitInCurrentByte = i % 8;
+                        // Item i sits in byte (st + i) / 8, bit (st + i) % 8, counted from the
+                        // start byte. For example, item 10 from bit 0 is byte 1, bit 2.
+                        var currentByteInBulkRead = (st + i) / 8;
+                        var bitInCurrentByte = (st + i) % 8;
                         
                         if (currentByteInBulkRead < rawBytes.Length)
                         {
@@ -1972,7 +1965,8 @@ public class S7Plc: S7PlcEvents, IDisposable
             return;
 
         var bytes = BitConverter.GetBytes(value);
-        _plc.WriteBytes(DataType.DataBlock, dbNumber, int.Parse(offset), bytes);
+        if (BitConverter.IsLittleEndian) Array.Reverse(bytes);
+        _plc.WriteBytes(DataType.DataBlock, dbNumber, int.Parse(offset.Split('.')[0]), bytes);
     }
 
     /// <summary>
@@ -2094,9 +2088,11 @@ public class S7Plc: S7PlcEvents, IDisposable
             dateAndTimeBytes[5] = (byte)value.Hour;
             dateAndTimeBytes[6] = (byte)value.Minute;
             dateAndTimeBytes[7] = (byte)value.Second;
-            // Milliseconds are stored as nanoseconds; for example, 250 ms becomes 250,000,000.
-            Buffer.BlockCopy(BitConverter.GetBytes(value.Millisecond * 1000000), 0, dateAndTimeBytes, 8, 4);
-            _plc.WriteBytes(DataType.DataBlock, dbNumber, int.Parse(offset), dateAndTimeBytes);
+            // Milliseconds are stored as big-endian nanoseconds; for example, 250 ms becomes 250,000,000.
+            var nanosecondBytes = BitConverter.GetBytes(value.Millisecond * 1000000);
+            if (BitConverter.IsLittleEndian) Array.Reverse(nanosecondBytes);
+            Buffer.BlockCopy(nanosecondBytes, 0, dateAndTimeBytes, 8, 4);
+            _plc.WriteBytes(DataType.DataBlock, dbNumber, int.Parse(offset.Split('.')[0]), dateAndTimeBytes);
             return true;
         }
         catch
@@ -2170,6 +2166,8 @@ public class S7Plc: S7PlcEvents, IDisposable
                     return true;
                     
                 case "datetime":
+                case "date":
+                case "date_and_time":
                     return WriteDateTime(node.Db, normalizedOffset, Convert.ToDateTime(node.Value));
                     
                 default:

@@ -18,7 +18,7 @@ public static class TypeHelper
         ("int", typeof(short), VarType.Int, 2),
         ("dint", typeof(int), VarType.DInt, 4),
         ("usint", typeof(byte), VarType.Byte, 1),
-        ("uint", typeof(uint), VarType.DWord, 4),
+        ("uint", typeof(ushort), VarType.Word, 2),
         ("udint", typeof(uint), VarType.DWord, 4),
         ("real", typeof(float), VarType.Real, 4),
         ("lreal", typeof(double), VarType.LReal, 8),

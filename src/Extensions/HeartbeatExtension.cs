@@ -49,7 +49,7 @@ namespace SolleRa.S7.Extensions
                     // The next tick writes the inverse of what was read back, so the bit toggles
                     // every 500 ms.
                     currentHeartbeat = !status;
-                    cb?.Invoke(currentHeartbeat);
+                    cb?.Invoke(status);
                 }
                 catch (Exception e)
                 {
