@@ -25,7 +25,7 @@ public class Plc : IDisposable
         _ip = ip;
     }
 
-    public bool IsConnected => _device is { } device && device.IsOpen(_session);
+    public bool IsConnected => OpenDevice != null;
 
     public void Open()
     {
@@ -131,9 +131,10 @@ public class Plc : IDisposable
         Device.Write(dataType, db, startByteAdr, value);
     }
 
-    private SimulatedPlc Device => _device is { } device && device.IsOpen(_session)
-        ? device
-        : throw new PlcException(ErrorCode.ConnectionError, $"Not connected to the PLC at {_ip}.");
+    private SimulatedPlc? OpenDevice => _device is { } device && device.IsOpen(_session) ? device : null;
+
+    private SimulatedPlc Device => OpenDevice
+        ?? throw new PlcException(ErrorCode.ConnectionError, $"Not connected to the PLC at {_ip}.");
 
     private static (DataType Area, int Db, int Start, char Kind, int Bit) Parse(string address)
     {
