@@ -163,7 +163,7 @@ public class S7Plc: S7PlcEvents, IDisposable
         // connect.
         while (!  _connected && _autoReconnect && _reconnectionAttempts < MAX_RECONNECTION_ATTEMPTS)
         {
-            _reconnectionAttempts++;
+            var attempt = ++_reconnectionAttempts;
 
             try
             {
@@ -176,7 +176,7 @@ public class S7Plc: S7PlcEvents, IDisposable
 
                 if (_connected)
                 {
-                    Console.WriteLine($"重连成功，尝试次数：{_reconnectionAttempts}");
+                    Console.WriteLine($"重连成功，尝试次数：{attempt}");
                     break;
                 }
             }
@@ -1208,7 +1208,7 @@ public class S7Plc: S7PlcEvents, IDisposable
         catch (Exception ex)
         {
             throw new InvalidCastException(
-                $"无法将 S7 类型 '{node.Type}'（值：{rawValue}，实际类型：{rawValue.GetType().Name}）转换为 {typeof(T).Name}",
+                $"无法将 S7 类型 '{node.Type}'（值：{rawValue}，实际类型：{rawValue?.GetType().Name}）转换为 {typeof(T).Name}",
                 ex);
         }
     }
@@ -2083,8 +2083,8 @@ public class S7Plc: S7PlcEvents, IDisposable
             dateAndTimeBytes[1] = (byte)value.Year;
             dateAndTimeBytes[2] = (byte)value.Month;
             dateAndTimeBytes[3] = (byte)value.Day;
-            // The weekday byte counts Sunday as 7, so the range is 1..7 rather than .NET's 0..6.
-            dateAndTimeBytes[4] = (byte)(value.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)value.DayOfWeek);
+            // The weekday byte counts Sunday as 1 to Saturday as 7, rather than .NET's 0..6.
+            dateAndTimeBytes[4] = (byte)((int)value.DayOfWeek + 1);
             dateAndTimeBytes[5] = (byte)value.Hour;
             dateAndTimeBytes[6] = (byte)value.Minute;
             dateAndTimeBytes[7] = (byte)value.Second;
@@ -2421,7 +2421,7 @@ public class S7Plc: S7PlcEvents, IDisposable
             if (kvp.Key == null) continue; // 跳过null节点
 
             var prepResult = _PrepareNodeDataForWrite(kvp.Key, kvp.Value);
-            var op = new WriteOperationItem(kvp.Key, kvp.Value,
+            var op = new WriteOperationItem(kvp.Key, kvp.Value ?? kvp.Key.Value,
                 prepResult.PreparedBytes, prepResult.AbsoluteByteOffset, prepResult.BitOffset, prepResult.PreparationError);
             allOperations.Add(op);
 

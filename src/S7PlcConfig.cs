@@ -16,8 +16,8 @@ public class S7PlcConfig : ConfigBase
 #pragma warning disable CA1864
     public override int GetHashCode()
     {
-        // Nodes is part of the hash but not part of Equals.
-        return HashCode.Combine(Name, Type, Ip, Rack, Slot, Nodes);
+        // The same fields as Equals.
+        return HashCode.Combine(Name, Type, Ip, Rack, Slot);
     }
 
     public IPAddress GetIp()
@@ -104,6 +104,7 @@ public class S7PlcConfig : ConfigBase
     /// </summary>
     private S7PlcConfig(S7PlcConfig source)
     {
+        Key = source.Key;
         Name = source.Name;
         Type = source.Type;
         Ip = source.Ip;
@@ -180,10 +181,6 @@ public class S7PlcConfig : ConfigBase
         // The old connection is disposed before the new one is built, so the two are never open
         // together.
         _plc?.Dispose();
-        // The snapshot is used only for the next comparison. It holds no connection of its own.
-        _cachedConfig = Clone();
-        _cachedConfig.DisposePlc();
-
         _plc = new S7Plc(
             cpuType: DeviceCpuMapping.GetCpuTypeFromDeviceName(Type),
             ip: Ip,
@@ -191,6 +188,9 @@ public class S7PlcConfig : ConfigBase
             slot: Slot,
             name: Name
         );
+        // The snapshot is used only for the next comparison. It holds no connection of its own.
+        _cachedConfig = Clone();
+        _cachedConfig.DisposePlc();
         _plc.Config = this;
         return _plc;
     }

@@ -20,6 +20,9 @@ public class ConfigTests
         Assert.Same(plc, settings.GetPlc("a"));
         config.Ip = "127.0.0.61";
         Assert.NotSame(plc, settings.GetPlc("a"));
+        config.Type = "S5-100";
+        Assert.Throws<ArgumentException>(() => config.GetPlc());
+        Assert.Throws<ArgumentException>(() => config.GetPlc());
         config.DisposePlc();
     }
 
@@ -30,9 +33,11 @@ public class ConfigTests
             new S7PlcConfig { Ip = " ", Type = "", Name = "" }.Validate().Errors);
         Assert.True(new S7PlcConfig().Validate().IsValid);
 
-        var config = new S7PlcConfig { Name = "a", Ip = "127.0.0.62", Rack = 1, Slot = 2, Nodes = [S7PlcNode.CreateDBNode("x", "int", 1, "0")] };
+        var config = new S7PlcConfig { Key = "k1", Name = "a", Ip = "127.0.0.62", Rack = 1, Slot = 2, Nodes = [S7PlcNode.CreateDBNode("x", "int", 1, "0")] };
         var clone = config.Clone();
         Assert.Equal(config, clone);
+        Assert.Equal("k1", clone.Key);
+        Assert.Contains(clone, new HashSet<S7PlcConfig> { config });
         clone.Nodes.Clear();
         Assert.Single(config.Nodes);
 

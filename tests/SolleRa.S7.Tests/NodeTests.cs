@@ -36,6 +36,7 @@ public class NodeTests
         Assert.False(plc.ReadSimpleNode("M1.2"));
 
         Assert.Throws<InvalidOperationException>(() => plc.WriteNode(S7PlcNode.CreateDBNode("empty", "int", 1, "2")));
+        Assert.Throws<InvalidCastException>(() => plc.ReadNode<int>(S7PlcNode.CreateDBNode("odd", "foo", 1, "2")));
         Assert.False(plc.WriteNode(S7PlcNode.CreateDBNode("word", "word", 1, "2"), 1));
     }
 
@@ -89,12 +90,12 @@ public class NodeTests
         var failed = new ConcurrentQueue<string>();
         foreach (var node in new[] { a, b, c, d, e })
         {
-            node.WriteSucceeded += (n, _) => succeeded.Enqueue(n.Title);
+            node.WriteSucceeded += (n, value) => succeeded.Enqueue($"{n.Title}={value}");
             node.WriteFailed += (n, _, _) => failed.Enqueue(n.Title);
         }
 
         Assert.Equal(2, plc.WriteNodes(new List<S7PlcNode> { a, b, c, d, e }));
-        Assert.Equal(["c", "d"], succeeded.Order());
+        Assert.Equal(["c=2.5", "d=True"], succeeded.Order());
         Assert.Equal(["a", "b", "e"], failed.Order());
         Assert.Equal((short)0, plc.ReadValue(1, "508", type: "int"));
         Assert.Equal(2.5f, plc.ReadValue(1, "0", type: "real"));
@@ -103,6 +104,12 @@ public class NodeTests
         a.Value = 9;
         Assert.Equal(1, await plc.WriteNodesAsync(new List<S7PlcNode> { a }));
         Assert.Equal((short)9, plc.ReadValue(1, "508", type: "int"));
+
+        // A null value in the dictionary falls back to the node's own Value.
+        plc.WriteBool(1, "4.1", false);
+        Assert.Equal(1, plc.WriteNodes(new Dictionary<S7PlcNode, object> { [d] = null! }));
+        Assert.True(plc.ReadBool(1, "4.1"));
+        Assert.Equal("d=True", succeeded.Last());
     }
 
     [Fact]

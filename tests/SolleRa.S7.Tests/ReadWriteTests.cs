@@ -33,8 +33,9 @@ public class ReadWriteTests
         // The PLC holds an LReal and the DTL nanoseconds big-endian.
         Assert.Equal(new byte[] { 0x40, 0x23, 0xC0, 0, 0, 0, 0, 0 },
             plc.ReadRawBytes(new S7PlcNode { Db = 1, StartAddress = 18, EndAddress = 25 }));
-        Assert.Equal(new byte[] { 0x0E, 0xE6, 0xB2, 0x80 },
-            plc.ReadRawBytes(new S7PlcNode { Db = 1, StartAddress = 60, EndAddress = 63 }));
+        // The DTL weekday counts Sunday as 1, so 2026-12-14, a Monday, is 2.
+        Assert.Equal(new byte[] { 2, 8, 30, 15, 0x0E, 0xE6, 0xB2, 0x80 },
+            plc.ReadRawBytes(new S7PlcNode { Db = 1, StartAddress = 56, EndAddress = 63 }));
 
         device.Status = 0x04;
         await Wait.UntilAsync(() => !plc.IsRunning);

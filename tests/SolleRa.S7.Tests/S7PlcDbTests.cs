@@ -32,8 +32,8 @@ public class S7PlcDbTests
         Assert.Equal(9.875, db.ReadBatchNode(new S7PlcNode { Db = 1, Offset = "8", Type = "lreal", Items = ["total"] })["total"]);
         Assert.True(db.WriteDateTime("16", date));
         Assert.Equal(date, db.ReadDateTime("16"));
-        Assert.Equal(new byte[] { 0x0E, 0xE6, 0xB2, 0x80 },
-            plc.ReadRawBytes(new S7PlcNode { Db = 1, StartAddress = 24, EndAddress = 27 }));
+        Assert.Equal(new byte[] { 2, 8, 30, 15, 0x0E, 0xE6, 0xB2, 0x80 },
+            plc.ReadRawBytes(new S7PlcNode { Db = 1, StartAddress = 20, EndAddress = 27 }));
 
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var text = Encoding.GetEncoding("GB2312").GetBytes("ab中文");
@@ -58,9 +58,14 @@ public class S7PlcDbTests
         var seen = new ConcurrentQueue<object>();
         WatchModel.WatchCallbackDelegate<object> callback = seen.Enqueue;
 
+        var code = S7PlcNode.CreateDBNode("code", "char[]", 1, "8");
+        code.BitLength = 4;
+
         db.Watch(node, callback);
+        db.Watch(code, callback);
         plc.WriteShort(1, "4", 5);
-        await Wait.UntilAsync(() => seen.Contains((short)5));
+        plc.WriteRawBytes(1, 8, "ABCDEF"u8.ToArray());
+        await Wait.UntilAsync(() => seen.Contains((short)5) && seen.Contains("ABCD"));
         db.UnWatch(node, callback);
         plc.WriteShort(1, "4", 6);
         await Wait.WatchPeriodsAsync(plc, 2);
