@@ -389,6 +389,7 @@ public class S7Plc: S7PlcEvents, IDisposable
         if (disposing)
         {
             _timer?.Dispose();
+            foreach (var watchTimer in _watchTimers.Values) watchTimer.Dispose();
             _connectionSemaphore.Dispose();
             this.DisposeHeartbeat();
             ((IDisposable)_plc)?.Dispose();

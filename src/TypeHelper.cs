@@ -14,7 +14,7 @@ public static class TypeHelper
         ("byte", typeof(byte), VarType.Byte, 1),
         ("word", typeof(ushort), VarType.Word, 2),
         ("dword", typeof(uint), VarType.DWord, 4),
-        ("sint", typeof(sbyte), VarType.Int, 1),
+        ("sint", typeof(sbyte), VarType.Byte, 1),
         ("int", typeof(short), VarType.Int, 2),
         ("dint", typeof(int), VarType.DInt, 4),
         ("usint", typeof(byte), VarType.Byte, 1),

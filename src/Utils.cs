@@ -121,10 +121,9 @@ namespace SolleRa.S7
         public static byte[] ConvertStringToByteArray(string myString, int length)
         {
             int myLength = length;
-            int myStringLength = myString.Length;
             byte[] arrString = Encoding.Default.GetBytes(myString);
-            // The buffer is sized from the character count, while the copy reads from the encoded
-            // bytes, so the loop assumes one byte per character.
+            // The buffer and the current length count the encoded bytes, not the characters.
+            int myStringLength = arrString.Length;
             byte[] arr = new byte[myStringLength + 2];
             // Convert.ToByte throws OverflowException for lengths above 255 or below 0.
             arr[0] = Convert.ToByte(myLength);
@@ -144,9 +143,9 @@ namespace SolleRa.S7
         public static byte[] GetPLCStringByteArray(string str)
         {
             byte[] strByteArray = Encoding.Default.GetBytes(str);
-            // Header is a fixed maximum byte 0xFE (254) followed by the character count, so the
+            // Header is a fixed maximum byte 0xFE (254) followed by the encoded byte count, so the
             // result is always 2 + encoded length bytes.
-            strByteArray = new byte[] { Convert.ToByte(0xfe), Convert.ToByte(str.Length) }.Concat(strByteArray).ToArray();
+            strByteArray = new byte[] { Convert.ToByte(0xfe), Convert.ToByte(strByteArray.Length) }.Concat(strByteArray).ToArray();
             return strByteArray;
         }
 

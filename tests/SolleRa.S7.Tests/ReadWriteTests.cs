@@ -18,6 +18,8 @@ public class ReadWriteTests
         Assert.True(plc.WriteString(1, "26", "hello", 20));
         Assert.True(plc.WriteRawBytes(1, 48, "ABCD"u8.ToArray()));
         Assert.True(plc.WriteDateTime(1, "52", date));
+        // A string's length byte and buffer count its encoded bytes: "é中" is 5 bytes in UTF-8.
+        Assert.True(plc.WriteString(1, "64", "é中", 20));
 
         Assert.Equal(true, plc.ReadValue(1, "0.3", type: "bool"));
         Assert.Equal((short)-1234, plc.ReadValue(1, "2", type: "int"));
@@ -36,6 +38,8 @@ public class ReadWriteTests
         // The DTL weekday counts Sunday as 1, so 2026-12-14, a Monday, is 2.
         Assert.Equal(new byte[] { 2, 8, 30, 15, 0x0E, 0xE6, 0xB2, 0x80 },
             plc.ReadRawBytes(new S7PlcNode { Db = 1, StartAddress = 56, EndAddress = 63 }));
+        Assert.Equal(new byte[] { 20, 5, 0xC3, 0xA9, 0xE4, 0xB8, 0xAD },
+            plc.ReadRawBytes(new S7PlcNode { Db = 1, StartAddress = 64, EndAddress = 70 }));
 
         device.Status = 0x04;
         await Wait.UntilAsync(() => !plc.IsRunning);

@@ -71,5 +71,14 @@ public class S7PlcDbTests
         await Wait.WatchPeriodsAsync(plc, 2);
 
         Assert.DoesNotContain((short)6, seen);
+
+        // A read that fails (DB3 does not exist yet) delivers null once; the watch goes on.
+        var label = S7PlcNode.CreateDBNode("label", "string", 3, "0");
+        label.BitLength = 10;
+        new S7PlcDb(plc, 3).Watch(label, callback);
+        await Wait.UntilAsync(() => seen.Contains(null));
+        running.Device.AddDataBlock(3, 32);
+        Assert.True(plc.WriteString(3, 0, "ok", 10));
+        await Wait.UntilAsync(() => seen.Contains("ok"));
     }
 }

@@ -9,6 +9,7 @@ public class TypeTests
     {
         Assert.Equal((typeof(ushort), VarType.Word), TypeHelper.ConvertTiaTypeToTypes("UInt"));
         Assert.Equal(2, TypeHelper.GetTypeLength("uint"));
+        Assert.Equal((typeof(sbyte), VarType.Byte), TypeHelper.ConvertTiaTypeToTypes("SInt"));
         Assert.Equal(typeof(double), TypeHelper.ConvertTiaTypeToCSharpType("LReal"));
         Assert.Equal((typeof(object), VarType.String), TypeHelper.ConvertTiaTypeToTypes("unknown"));
         Assert.Equal(0, TypeHelper.GetTypeLength("unknown"));
@@ -47,6 +48,7 @@ public class TypeTests
     {
         Assert.Equal("\u0003\u0003abc"u8.ToArray(), Utils.ConvertToS7StringByteArray("abcdef", 3));
         Assert.Equal(254, Utils.ConvertToS7StringByteArray("a", 300)[0]);
+        Assert.Equal(new byte[] { 0xFE, 2, 0xC3, 0xA9 }, Utils.GetPLCStringByteArray("é"));
         Assert.Equal("ab", Utils.ParseS7String([9, 9, 2, (byte)'a', (byte)'b'], 1));
         Assert.Throws<ArgumentOutOfRangeException>(() => Utils.ParseS7String([5, 4, (byte)'a']));
 
