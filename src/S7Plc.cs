@@ -900,10 +900,10 @@ public class S7Plc: S7PlcEvents, IDisposable
             object value = typeName switch
             {
                 _ when typeName == typeof(bool) => ReadBool(dbNumber, offset),
-                _ when typeName == typeof(short) || typeName == typeof(short) => ReadShort(dbNumber, offset),
-                _ when typeName == typeof(ushort) || typeName == typeof(ushort) => ReadUInt(dbNumber, offset),
-                _ when typeName == typeof(int) || typeName == typeof(int) => ReadDInt(dbNumber, offset),
-                _ when typeName == typeof(uint) || typeName == typeof(uint) => ReadUDInt(dbNumber, offset),
+                _ when typeName == typeof(short) => ReadShort(dbNumber, offset),
+                _ when typeName == typeof(ushort) => ReadUInt(dbNumber, offset),
+                _ when typeName == typeof(int) => ReadDInt(dbNumber, offset),
+                _ when typeName == typeof(uint) => ReadUDInt(dbNumber, offset),
                 _ when typeName == typeof(float) => ReadFloat(dbNumber, offset),
                 _ when typeName == typeof(double) => ReadDouble(dbNumber, offset),
                 _ when typeName == typeof(string) => int.TryParse(offset.Split('.')[0], out var start)
