@@ -883,34 +883,34 @@ public class S7Plc: S7PlcEvents, IDisposable
             }
         }
 
-        var typeName = TypeHelper.ConvertTiaTypeToCSharpType(type) ?? typeof(object);
+        var csharpType = TypeHelper.ConvertTiaTypeToCSharpType(type) ?? typeof(object);
 
         // Array types cannot be read as one value here, so they are rejected before any PLC
         // access.
-        if (typeName.IsArray)
-            throw new ArgumentException($"类型{typeName}不支持,请使用基础数据类型");
+        if (csharpType.IsArray)
+            throw new ArgumentException($"类型{csharpType}不支持,请使用基础数据类型");
 
         // When the PLC is disconnected or not in a running status, the type's default is returned
         // (0, false or ""), so callers cannot tell it apart from a real zero.
         if (!_plc.IsConnected || !IsConnected || !IsRunning)
-            return GetDefaultValue(typeName);
+            return GetDefaultValue(csharpType);
 
         try
         {
-            object value = typeName switch
+            object value = csharpType switch
             {
-                _ when typeName == typeof(bool) => ReadBool(dbNumber, offset),
-                _ when typeName == typeof(short) => ReadShort(dbNumber, offset),
-                _ when typeName == typeof(ushort) => ReadUInt(dbNumber, offset),
-                _ when typeName == typeof(int) => ReadDInt(dbNumber, offset),
-                _ when typeName == typeof(uint) => ReadUDInt(dbNumber, offset),
-                _ when typeName == typeof(float) => ReadFloat(dbNumber, offset),
-                _ when typeName == typeof(double) => ReadDouble(dbNumber, offset),
-                _ when typeName == typeof(string) => int.TryParse(offset.Split('.')[0], out var start)
+                _ when csharpType == typeof(bool) => ReadBool(dbNumber, offset),
+                _ when csharpType == typeof(short) => ReadShort(dbNumber, offset),
+                _ when csharpType == typeof(ushort) => ReadUInt(dbNumber, offset),
+                _ when csharpType == typeof(int) => ReadDInt(dbNumber, offset),
+                _ when csharpType == typeof(uint) => ReadUDInt(dbNumber, offset),
+                _ when csharpType == typeof(float) => ReadFloat(dbNumber, offset),
+                _ when csharpType == typeof(double) => ReadDouble(dbNumber, offset),
+                _ when csharpType == typeof(string) => int.TryParse(offset.Split('.')[0], out var start)
                     ? (length is null or 0 ? ReadString(dbNumber, start) : ReadString(dbNumber, start, length.Value))
-                    : throw new ArgumentException($"类型{typeName}的偏移量错误：{offset},请检查"),
-                _ when typeName == typeof(DateTime) => ReadDateTime(dbNumber, offset),
-                _ => throw new ArgumentException($"类型{typeName}不支持,请使用基础数据类型")
+                    : throw new ArgumentException($"类型{csharpType}的偏移量错误：{offset},请检查"),
+                _ when csharpType == typeof(DateTime) => ReadDateTime(dbNumber, offset),
+                _ => throw new ArgumentException($"类型{csharpType}不支持,请使用基础数据类型")
             };
             return value;
         }
@@ -918,7 +918,7 @@ public class S7Plc: S7PlcEvents, IDisposable
         {
             // Any read or cast failure is turned into the type's default value instead of being
             // thrown.
-            return GetDefaultValue(typeName);
+            return GetDefaultValue(csharpType);
         }
         
     }
@@ -1398,7 +1398,7 @@ public class S7Plc: S7PlcEvents, IDisposable
         }
         
         var normalizedOffset = Utils.NormalizeOffset(batchNode.Offset, batchNode.Type);
-        if (!Utils.TryParseOffset(normalizedOffset, out var startByteAddress, out var st))
+        if (!Utils.TryParseOffset(normalizedOffset, out var startByteAddress, out var startBitOffset))
         {
             throw new ArgumentException($"批量读取操作失败：无效的起始地址格式 '{batchNode.Offset}'。", nameof(batchNode.Offset));
         }
@@ -1421,7 +1421,7 @@ public class S7Plc: S7PlcEvents, IDisposable
         {
             // Bools are packed eight to a byte from the start bit, so the byte count is rounded up.
             // For example, 10 items from bit 3 need (3 + 10 + 7) / 8 = 2 bytes.
-            numberOfBytesToRead = (st + totalItems + 7) / 8;
+            numberOfBytesToRead = (startBitOffset + totalItems + 7) / 8;
         }
         else
         {
@@ -1473,10 +1473,10 @@ public class S7Plc: S7PlcEvents, IDisposable
                 {
                     if (elementType == typeof(bool))
                     {
-                        // Item i sits in byte (st + i) / 8, bit (st + i) % 8, counted from the
-                        // start byte. For example, item 10 from bit 0 is byte 1, bit 2.
-                        var currentByteInBulkRead = (st + i) / 8;
-                        var bitInCurrentByte = (st + i) % 8;
+                        // Item i sits in byte (startBitOffset + i) / 8, bit (startBitOffset + i) % 8,
+                        // counted from the start byte. For example, item 10 from bit 0 is byte 1, bit 2.
+                        var currentByteInBulkRead = (startBitOffset + i) / 8;
+                        var bitInCurrentByte = (startBitOffset + i) % 8;
                         
                         if (currentByteInBulkRead < rawBytes.Length)
                         {
