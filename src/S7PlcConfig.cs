@@ -203,8 +203,7 @@ public class S7PlcConfig : ConfigBase
 
     public S7PlcNode? GetNode(string nodeTitle)
     {
-        var node = Nodes.FirstOrDefault(node => string.Equals(node.Title, nodeTitle, StringComparison.OrdinalIgnoreCase));
-        return node == null ? null : node;
+        return Nodes.FirstOrDefault(node => string.Equals(node.Title, nodeTitle, StringComparison.OrdinalIgnoreCase));
     }
 
     public void RemoveNode(string nodeTitle)

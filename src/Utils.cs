@@ -145,7 +145,7 @@ namespace SolleRa.S7
             byte[] strByteArray = Encoding.Default.GetBytes(str);
             // Header is a fixed maximum byte 0xFE (254) followed by the encoded byte count, so the
             // result is always 2 + encoded length bytes.
-            strByteArray = new byte[] { Convert.ToByte(0xfe), Convert.ToByte(strByteArray.Length) }.Concat(strByteArray).ToArray();
+            strByteArray = new byte[] { 0xfe, Convert.ToByte(strByteArray.Length) }.Concat(strByteArray).ToArray();
             return strByteArray;
         }
 
